@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Argon.Sdk.Printers.Relays.WebSocket.Core.Messaging.Messages.Printers.Commands;
 
 namespace Argon.Sdk.Printers.Relays.WebSocket.Client.Printers;
 

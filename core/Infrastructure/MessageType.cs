@@ -1,0 +1,11 @@
+namespace Argon.Sdk.Printers.Relays.WebSocket.Core.Infrastructure;
+
+
+public enum MessageType
+{
+	Setup,
+	Heartbeat,
+	Request,
+	Response,
+	Event
+}

@@ -1,0 +1,8 @@
+namespace Argon.Sdk.Printers.Relays.WebSocket.Core.Infrastructure;
+
+
+public enum ReceiveResultType
+{
+	Message,
+	CloseRequested
+}

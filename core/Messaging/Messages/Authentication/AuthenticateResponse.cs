@@ -1,0 +1,4 @@
+namespace Argon.Sdk.Printers.Relays.WebSocket.Core.Messaging.Messages.Authentication;
+
+
+public class AuthenticateResponse;

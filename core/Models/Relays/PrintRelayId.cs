@@ -1,0 +1,4 @@
+namespace Argon.Sdk.Printers.Relays.WebSocket.Core.Models.Relays;
+
+
+public readonly record struct PrintRelayId(Guid Value);
