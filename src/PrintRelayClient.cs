@@ -184,20 +184,21 @@ public class PrintRelayClient : IPrintRelayClient, IDisposable
             ChangeState(PrintRelayClientState.Connected);
 
             // Fire and forget the heartbeat and message handling loops
+            var connection = _connection;
             _ = Task.Run(async () =>
             {
                 try
                 {
                     _logger.LogDebug("Connection handling task started.");
-                    await HandleConnectionAsync(_connection);
+                    await HandleConnectionAsync(connection);
                 }
                 finally
                 {
                     _logger.LogDebug("Connection handling task completed.");
-                    // This goes through the public DisconnectAsync and waits for the lock, so it
-                    // can run only after the connect or configure call holding the lock has
-                    // returned.
-                    await DisconnectAsync("Normal closure.");
+                    // A connection that was already replaced or closed by the client is left
+                    // alone, so the listener never disconnects a newer connection.
+                    if (_connection == connection)
+                        await DisconnectAsync("Normal closure.");
                 }
             }, CancellationToken.None);
 
