@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text.Json;
 using Argon.Sdk.Printers.Relays.WebSocket.Core.Infrastructure;
@@ -10,6 +9,7 @@ using Argon.Sdk.Printers.Relays.WebSocket.Core.Infrastructure.Serialization;
 using Argon.Sdk.Printers.Relays.WebSocket.Core.Messaging.Messages.Authentication;
 using Argon.Sdk.Printers.Relays.WebSocket.Core.Messaging.Messages.Printers.Requests;
 using Argon.Sdk.Printers.Relays.WebSocket.Core.Models.Printers;
+using RelayServer;
 
 
 namespace Argon.Sdk.Printers.Relays.WebSocket.Client.Tests;
@@ -25,10 +25,7 @@ public class ConnectionRulesTests : RelayTestBase
 	{
 		Printers.Printers.Add(Zebra);
 		using var listener = new HttpListener();
-		var probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-		probe.Stop();
+		var port = StubRelayServer.FreeLoopbackPort();
 		listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 		listener.Start();
 		await ConfigureAsync(Secret, new Uri($"ws://127.0.0.1:{port}/"));

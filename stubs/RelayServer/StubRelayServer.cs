@@ -39,16 +39,24 @@ public sealed class StubRelayServer(PrintRelayId relayId, string secret, PrintRe
 	{
 		if (port == 0)
 		{
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			port = FreeLoopbackPort();
 		}
 
 		_listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 		_listener.Start();
 		Uri = new Uri($"ws://127.0.0.1:{port}/");
 		_ = AcceptAsync();
+	}
+
+
+	public static int FreeLoopbackPort()
+	{
+		var probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+
+		return port;
 	}
 
 
