@@ -64,10 +64,10 @@ public class PrintRelayClient : IPrintRelayClient, IDisposable
 
         var uuid = Guid.NewGuid().ToString();
 
+        await AcquireLockAsync(uuid, cancellationToken);
+
         try
         {
-            await AcquireLockAsync(uuid, cancellationToken);
-
             var hadActiveConnection = _connection is not null;
 
             // Records compare by value, so reapplying an equal configuration keeps the attempt
@@ -120,10 +120,10 @@ public class PrintRelayClient : IPrintRelayClient, IDisposable
 
         var uuid = Guid.NewGuid().ToString();
 
+        await AcquireLockAsync(uuid, cancellationToken);
+
         try
         {
-            await AcquireLockAsync(uuid, cancellationToken);
-
             await ConnectInternalAsync(cancellationToken);
         }
         finally
@@ -313,10 +313,10 @@ public class PrintRelayClient : IPrintRelayClient, IDisposable
 
         var uuid = Guid.NewGuid().ToString();
 
+        await AcquireLockAsync(uuid, cancellationToken);
+
         try
         {
-            await AcquireLockAsync(uuid, cancellationToken);
-
             await DisconnectInternalAsync(reason);
         }
         finally

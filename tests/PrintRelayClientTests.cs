@@ -98,6 +98,31 @@ public class PrintRelayClientTests : RelayTestBase
 
 
 	[Fact]
+	public async Task ACallCancelledWhileWaitingForTheLockLeavesTheLockToItsHolder()
+	{
+		var connectingStarted = new TaskCompletionSource();
+		using var proceed = new ManualResetEventSlim();
+		Client.StateChanged += (_, change) =>
+		{
+			if (change.CurrentState == PrintRelayClientState.Connecting)
+			{
+				connectingStarted.SetResult();
+				proceed.Wait();
+			}
+		};
+		await ConfigureAsync(Secret);
+		var connecting = Task.Run(() => Client.ConnectAsync());
+		await connectingStarted.Task;
+
+		await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Client.DisconnectAsync(cancellationToken: new CancellationToken(true)));
+		proceed.Set();
+		await connecting;
+
+		Assert.True(Client.IsReady);
+	}
+
+
+	[Fact]
 	public async Task ConfiguringWhileReadyReconnectsAndStillAnswers()
 	{
 		Printers.Printers.Add(Zebra);
