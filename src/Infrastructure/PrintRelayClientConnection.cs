@@ -74,10 +74,10 @@ public class PrintRelayClientConnection : PrintRelayConnection<PrintRelayConnect
 			// already rejected.
 			State = PrintRelayConnectionState.Ready;
 
-			// The heartbeat starts only after the setup echo has been sent, whether the send
-			// succeeded or failed.
-			await SendMessageAsync(new Message { Type = MessageType.Setup, Payload = Setup, Timestamp = DateTime.Now })
-				.ContinueWith(_ => SetupHeartbeatTimer());
+			// The heartbeat starts only once the setup echo has been sent; a failed send ends
+			// listening instead.
+			await SendMessageAsync(new Message { Type = MessageType.Setup, Payload = Setup, Timestamp = DateTime.Now });
+			SetupHeartbeatTimer();
 		}
 		catch (JsonException ex)
 		{
