@@ -251,8 +251,8 @@ public class PrintRelayClient : IPrintRelayClient, IDisposable
         {
             // The count carries over between connects and resets only after success or a
             // configuration change. With the default of 3, three failed requests stop further
-            // tries.
-            if (_authenticationAttempts >= _options.MaxAuthenticationAttempts)
+            // tries once the last one has been answered.
+            if (_authenticationAttempts >= _options.MaxAuthenticationAttempts && authTask is null)
             {
                 break;
             }
