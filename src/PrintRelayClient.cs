@@ -138,12 +138,19 @@ public class PrintRelayClient : IPrintRelayClient, IDisposable
         // source exist while the lock is held.
         await DisconnectInternalAsync("Renewing connection.", false);
         // The linked source lets DisconnectInternalAsync or Dispose cancel an in-flight connect in
-        // addition to the caller's token.
-        _connectionCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        // addition to the caller's token. It is disposed when the connect ends, which removes its
+        // registration on the caller's token.
+        using var connectionCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _connectionCancellationTokenSource = connectionCancellationTokenSource;
 
-        await HandleConnectAsync(_connectionCancellationTokenSource.Token);
-
-        _connectionCancellationTokenSource = null;
+        try
+        {
+            await HandleConnectAsync(_connectionCancellationTokenSource.Token);
+        }
+        finally
+        {
+            _connectionCancellationTokenSource = null;
+        }
     }
 
     private async Task HandleConnectAsync(CancellationToken cancellationToken = default)
