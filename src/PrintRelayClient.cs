@@ -173,10 +173,11 @@ public class PrintRelayClient : IPrintRelayClient, IDisposable
             var webSocket = new ClientWebSocket();
             await webSocket.ConnectAsync(_configuration.ServerUri, cancellationToken);
 
-            // ConnectAsync may finish just as cancellation is requested; the client then reports
-            // Disconnected and creates no connection.
+            // ConnectAsync may finish just as cancellation is requested; the client then closes the
+            // socket, reports Disconnected and creates no connection.
             if (cancellationToken.IsCancellationRequested)
             {
+                webSocket.Dispose();
                 ChangeState(PrintRelayClientState.Disconnected);
                 return;
             }
